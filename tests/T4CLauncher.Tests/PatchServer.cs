@@ -70,7 +70,7 @@ public sealed class PatchServer : IDisposable
     public void Dispose()
     {
         _listener.Close();
-        var dir = Path.Combine(AppContext.BaseDirectory, Folder);
+        var dir = Local("");
         if (Directory.Exists(dir)) Directory.Delete(dir, recursive: true);
     }
 }
