@@ -23,18 +23,18 @@ public static class Program
             patcher.DeleteObsolete(manifest, progress);
 
             foreach (var failure in report.Failures)
-                Console.Error.WriteLine($"Failed: {failure.Path}: {failure.Reason}");
-            Console.WriteLine($"Update finished: {report.Succeeded} downloaded, {report.Failures.Count} failed.");
+                Log.Err($"Failed: {failure.Path}: {failure.Reason}");
+            Log.Info($"Update finished: {report.Succeeded} downloaded, {report.Failures.Count} failed.");
             return report.Failures.Count == 0 ? 0 : 1;
         }
         catch (OperationCanceledException) when (cts.IsCancellationRequested)
         {
-            Console.Error.WriteLine("Update cancelled.");
+            Log.Err("Update cancelled.");
             return 1;
         }
         catch (Exception ex)
         {
-            Console.Error.WriteLine("Update failed: " + ex.Message);
+            Log.Err("Update failed: " + ex.Message);
             return 1;
         }
         finally
@@ -47,6 +47,6 @@ public static class Program
     private sealed class ConsoleProgress : IProgress<PatchProgress>
     {
         public void Report(PatchProgress p)
-            => Console.WriteLine($"[{p.FileIndex}/{p.FileCount}] {p.Status} ({p.BytesDoneOverall:N0}/{p.BytesTotalOverall:N0} bytes)");
+            => Log.Info($"[{p.FileIndex}/{p.FileCount}] {p.Status} ({p.BytesDoneOverall:N0}/{p.BytesTotalOverall:N0} bytes)");
     }
 }
