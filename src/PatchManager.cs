@@ -283,7 +283,7 @@ public sealed class PatchManager : IDisposable
 
         foreach (var root in managedRoots)
         {
-            var dir = Path.Combine(_clientRoot, root);
+            var dir = LocalPath(root);
             if (!Directory.Exists(dir)) continue;
             foreach (var file in Directory.EnumerateFiles(dir, "*", SearchOption.AllDirectories))
             {
@@ -297,7 +297,12 @@ public sealed class PatchManager : IDisposable
     }
 
     private string LocalPath(string relative)
-        => Path.Combine(_clientRoot, relative.Replace('/', Path.DirectorySeparatorChar));
+    {
+        var full = Path.GetFullPath(Path.Combine(_clientRoot, relative.Replace('/', Path.DirectorySeparatorChar)));
+        if (!full.StartsWith(_clientRoot, StringComparison.Ordinal))
+            throw new InvalidDataException($"Manifest path '{relative}' leaves the client folder.");
+        return full;
+    }
 
     private static string NormalizeRel(string p) => p.Replace('\\', '/').TrimStart('/');
 

@@ -31,7 +31,7 @@ public class PatchManagerTests
     }
 
     [Fact]
-    public void ComputeWorkList_TakesMissingWrongSizeAndWrongHash_ForceTakesAllButSkippedEntries()
+    public void ComputeWorkList_TakesMissingWrongSizeAndWrongHash_ForceTakesAllButSkippedEntries_RejectsPathsOutside()
     {
         using var server = new PatchServer();
         using var patcher = server.Patcher();
@@ -51,6 +51,7 @@ public class PatchManagerTests
 
         Assert.Equal(manifest.Files.Take(3), patcher.ComputeWorkList(manifest, forceAll: false));
         Assert.Equal(manifest.Files.Take(4), patcher.ComputeWorkList(manifest, forceAll: true));
+        Assert.Throws<InvalidDataException>(() => patcher.ComputeWorkList(new Manifest { Files = [new() { Path = "../outside.txt" }] }, forceAll: false));
     }
 
     [Fact]
